@@ -1,0 +1,8 @@
+namespace MountDriver
+{
+	public enum Axis
+	{
+		Azimuth = 1,
+		Altitude = 2,
+	}
+}

@@ -1,0 +1,8 @@
+namespace MountDriver
+{
+	public enum Direction
+	{
+		Positive = 0,
+		Negative = 1,
+	}
+}

@@ -1,0 +1,9 @@
+using AstroUtils;
+
+namespace MountDriver
+{
+	public interface ICoordConverterFactory
+	{
+		SkyCoordConverter CreateCoordConverter();
+	}
+}
