@@ -121,7 +121,7 @@ namespace MountDriver
 		{
 			StopMotor();
 			m_slewTarget = iDestCount;
-			m_driver.SetMotorDirection(Direction.Positive, default(MotorRate));
+			m_driver.SetMotorDirection((int)Direction.Positive, (int)default(MotorRate));
 			m_driver.GotoPosition(iDestCount);
 			m_driver.RunMotor();
 		}

@@ -9,6 +9,8 @@ namespace MountDriver
 		NoDataAvailable = 2,
 		HardwareProblem = 3,
 		InvalidOperation = 4,
+		ValueNotSet = 5,
+		ValueOutsideBounds = 6,
 	}
 
 	public class DriverException : Exception
