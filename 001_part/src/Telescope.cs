@@ -276,6 +276,8 @@ namespace ASCOM.ElbeRa_DalteMex
                             m_mc = new MountController(this, m_params);
                         }
                         m_mc.ConnectToComPort(this.m_params.ComPort);
+                        m_handsetForm = new VirtualHandset(m_mc);
+                        m_handsetForm.Show();
                     }
                     catch (Exception)
                     {

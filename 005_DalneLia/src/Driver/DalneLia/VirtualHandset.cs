@@ -102,6 +102,7 @@ namespace DalneLia
             this.xySlider1.Name = "xySlider1";
             this.xySlider1.Size = new Size(180, 174);
             this.xySlider1.TabIndex = 5;
+            this.xySlider1.OffsetChanged += new EventHandler(this.xySlider1_OffsetChanged);
             // 
             // VirtualHandset
             // 
@@ -187,6 +188,19 @@ namespace DalneLia
             {
                 m_mc.StopTracking();
             }
+        }
+
+        private void xySlider1_OffsetChanged(object sender, EventArgs e)
+        {
+            if (m_mc == null) return;
+
+            // X drives azimuth and Y altitude, at up to 800 x sidereal, finer near the centre
+            m_mc.StartMoving(SliderRate(xySlider1.YOffset), SliderRate(xySlider1.XOffset));
+        }
+
+        private static double SliderRate(double offset)
+        {
+            return 800.0 * offset * Math.Abs(offset);
         }
 
         private void VirtualHandset_FormClosing(object sender, FormClosingEventArgs e)
