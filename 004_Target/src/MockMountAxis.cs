@@ -47,6 +47,12 @@ namespace MountDriver
 						result = PerformSetDirectionCommand(command.Substring(2));
 						break;
 					case 'I':
+						if (Running)
+						{
+							// the new rate holds from now on, not from the start of the run
+							PositionCount += CalculateOffset();
+							RunningStartedAt = DateTime.Now;
+						}
 						Rate = AxisDriver.Parse3ByteValue(command.Substring(2));
 						result = "=\r";
 						break;
