@@ -22,7 +22,7 @@ namespace AstroUtils
             double dfrac = (mins * 60 - seconds) * 60;
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("{0}{1}°{2:00}'{3:00.00}\"", "", hours, seconds, dfrac);
+            sb.AppendFormat("{0}{1}°{2:00}'{3:00.00}\"", (angle < 0 && hours == 0) ? "-" : "", hours, seconds, dfrac);
 
             return sb.ToString();
         }
