@@ -164,6 +164,8 @@ namespace MountDriver
 			{
 				SkyCoordConverter converter = CreateCoordConverter();
 				RADecPosition currentPos = converter.ConvertAltAzToRADec(GetPosition(), DateTime.UtcNow);
+				if (IsCurrentlyTracking())
+					Stop();
 				DisposeOfTracker();
 				m_tracker = new SiderealTracking(this, m_lock, currentPos, m_params.AltitudeLimit);
 				m_tracker.StartTracking();
