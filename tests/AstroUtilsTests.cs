@@ -15,8 +15,8 @@ public class AstroUtilsTests
 
         AltAzPosition pos = Washington.ConvertRADecToAltAz(venus, MeeusTime);
 
-        Assert.Equal(15.1249, pos.Altitude, 2);
-        Assert.Equal(68.0337 + 180, pos.Azimuth, 2); // Meeus counts azimuth from the south
+        Assert.Equal(15.1249, pos.Altitude, 1e-2);
+        Assert.Equal(68.0337 + 180, pos.Azimuth, 1e-2); // Meeus counts azimuth from the south
     }
 
     [Fact]
@@ -27,8 +27,8 @@ public class AstroUtilsTests
         {
             RADecPosition radec = c.ConvertAltAzToRADec(start, MeeusTime);
             AltAzPosition back = c.ConvertRADecToAltAz(radec, MeeusTime);
-            Assert.Equal(start.Altitude, back.Altitude, 6);
-            Assert.Equal(start.Azimuth, back.Azimuth, 6);
+            Assert.Equal(start.Altitude, back.Altitude, 1e-6);
+            Assert.Equal(start.Azimuth, back.Azimuth, 1e-6);
         }
     }
 
@@ -37,7 +37,7 @@ public class AstroUtilsTests
     {
         // Meeus, examples 7.a and 12.b
         Assert.Equal(2446895.5, TimeUtils.DateTimeToJulianDay(MeeusTime));
-        Assert.Equal(8 + 34 / 60.0 + 57.0896 / 3600, TimeUtils.CalculateSiderealTime(MeeusTime), 4);
+        Assert.Equal(8 + 34 / 60.0 + 57.0896 / 3600, TimeUtils.CalculateSiderealTime(MeeusTime), 1e-4);
         // to the second, give or take the rounding of the day's fraction
         Assert.InRange(TimeUtils.JulianDayToDateDime(2436116.31), new DateTime(1957, 10, 4, 19, 26, 23), new DateTime(1957, 10, 4, 19, 26, 24));
     }

@@ -14,10 +14,10 @@ public class MountControllerTests
         return mc;
     }
 
-    private static void AssertAt(double altitude, double azimuth, AltAzPosition pos, int places = 2)
+    private static void AssertAt(double altitude, double azimuth, AltAzPosition pos, double tolerance = 0.01)
     {
-        Assert.Equal(altitude, pos.Altitude, places);
-        Assert.Equal(azimuth, pos.Azimuth, places);
+        Assert.Equal(altitude, pos.Altitude, tolerance);
+        Assert.Equal(azimuth, pos.Azimuth, tolerance);
     }
 
     [Fact]
@@ -52,7 +52,7 @@ public class MountControllerTests
         using (MountController mc = Connect(p))
         {
             mc.CalibrateZeroPoint(new AltAzPosition(30, 100));
-            AssertAt(30, 100, mc.GetPosition(), 3);
+            AssertAt(30, 100, mc.GetPosition(), 1e-3);
 
             // with the azimuth axis tilted, turning it alone changes the altitude too
             mc.StartMoving(0, 800);
@@ -65,7 +65,7 @@ public class MountControllerTests
             // reversing the altitude axis takes up the backlash
             mc.StartMoving(-1, 0);
             mc.Stop();
-            Assert.Equal(30.5, mc.GetPosition().Altitude, 1);
+            Assert.Equal(30.5, mc.GetPosition().Altitude, 1e-1);
         }
     }
 
@@ -98,7 +98,7 @@ public class MountControllerTests
             mc.CalibrateZeroPoint(new AltAzPosition(30, 100));
             mc.GotoPosition(new AltAzPosition(20, 60));
             Assert.False(mc.IsMoving);
-            AssertAt(20, 60, mc.GetPosition(), 3);
+            AssertAt(20, 60, mc.GetPosition(), 1e-3);
         }
 
         p.UseAccurateSlewing = true;
@@ -108,7 +108,7 @@ public class MountControllerTests
             mc.GotoPositionAsync(new AltAzPosition(45, 120));
             Assert.True(mc.IsMoving);
             Assert.True(Helpers.WaitFor(() => !mc.IsMoving, 60));
-            AssertAt(45, 120, mc.GetPosition(), 1);
+            AssertAt(45, 120, mc.GetPosition(), 1e-1);
         }
     }
 
@@ -126,7 +126,7 @@ public class MountControllerTests
             mc.GotoPosition(new AltAzPosition(40, 150));
             mc.CalibrateZeroPoint(new AltAzPosition(41, 152));
             Assert.True(mc.Alignment.MountVerticalOffsetFromZenithDistance > 0.1);
-            AssertAt(41, 152, mc.GetPosition(), 3);
+            AssertAt(41, 152, mc.GetPosition(), 1e-3);
 
             mc.StartMoving(10, 0);
             DriverException e = Assert.Throws<DriverException>(() => mc.CalibrateZeroPoint(new AltAzPosition(40, 30)));
@@ -150,8 +150,8 @@ public class MountControllerTests
             Assert.True(reported);
             Helpers.Pause(11);
             RADecPosition now = c.ConvertAltAzToRADec(mc.GetPosition(), DateTime.UtcNow);
-            Assert.Equal(start.RightAscension, now.RightAscension, 3);
-            Assert.Equal(start.Declination, now.Declination, 2);
+            Assert.Equal(start.RightAscension, now.RightAscension, 1e-3);
+            Assert.Equal(start.Declination, now.Declination, 1e-2);
 
             mc.StopTracking();
             Assert.False(mc.IsTracking());
@@ -182,7 +182,7 @@ public class MountControllerTests
         }
         using (MountController mc = Connect(p))
         {
-            AssertAt(40, 120, mc.GetPosition(), 3);
+            AssertAt(40, 120, mc.GetPosition(), 1e-3);
         }
     }
 }

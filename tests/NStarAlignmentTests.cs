@@ -27,10 +27,10 @@ public class NStarAlignmentTests
         AlignmentResult ar = nsa.CalculateAlignment();
 
         // the search settles the direction to a degree or so before it refines the size
-        Assert.Equal(1.23, ar.MountAzimuthAxisDeviationFromVertical, 1);
+        Assert.Equal(1.23, ar.MountAzimuthAxisDeviationFromVertical, 1e-1);
         Assert.InRange(ar.MountAzimuthAxisDeviationDirection, 117, 127);
-        Assert.Equal(3.2, ar.AltitudeOffset, 1);
-        Assert.Equal(-3.4, ar.AzimuthOffset, 1);
+        Assert.Equal(3.2, ar.AltitudeOffset, 1e-1);
+        Assert.Equal(-3.4, ar.AzimuthOffset, 1e-1);
         Assert.InRange(ar.DiscrepancyScore, 0, 0.1);
     }
 
@@ -41,14 +41,14 @@ public class NStarAlignmentTests
         nsa.AddAlignmentPoint(new AltAzPosition(40, 100), new AltAzPosition(41.5, 97));
 
         AlignmentResult ar = nsa.CalculateAlignment();
-        Assert.Equal(1.5, ar.AltitudeOffset, 9);
-        Assert.Equal(-3, ar.AzimuthOffset, 9);
+        Assert.Equal(1.5, ar.AltitudeOffset, 1e-9);
+        Assert.Equal(-3, ar.AzimuthOffset, 1e-9);
         Assert.Equal(0, ar.MountAzimuthAxisDeviationFromVertical);
 
         nsa.UpdateSyncPoints(0.5, 2);
         ar = nsa.CalculateAlignment();
-        Assert.Equal(2, ar.AltitudeOffset, 9);
-        Assert.Equal(-1, ar.AzimuthOffset, 9);
+        Assert.Equal(2, ar.AltitudeOffset, 1e-9);
+        Assert.Equal(-1, ar.AzimuthOffset, 1e-9);
     }
 
     [Fact]
