@@ -185,7 +185,7 @@ namespace DalneLia
 
         private void TestingForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            RunCommand(() => m_telescope.Connected = false);
+            checkBoxConnected.Checked = false;
         }
     }
 }
