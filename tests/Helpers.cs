@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
+using ASCOM.ElbeRa_DalteMex;
+using DalneLia;
 using MountDriver;
 using Xunit;
 
@@ -78,5 +80,20 @@ static class Helpers
     public static T Find<T>(Control parent, string name) where T : Control
     {
         return (T)parent.Controls.Find(name, true).Single();
+    }
+
+    public static void WithConnectedTelescope(Action<Telescope, VirtualHandset> test)
+    {
+        ResetSettings();
+        Telescope t = new Telescope();
+        t.Connected = true;
+        try
+        {
+            test(t, Application.OpenForms.OfType<VirtualHandset>().Single());
+        }
+        finally
+        {
+            t.Connected = false;
+        }
     }
 }

@@ -12,14 +12,6 @@ using Xunit;
 
 public class TelescopeTests
 {
-    private static Telescope ConnectedTelescope()
-    {
-        Helpers.ResetSettings();
-        Telescope t = new Telescope();
-        t.Connected = true;
-        return t;
-    }
-
     private static RADecPosition SkyAt(double altitude, double azimuth)
     {
         return new Telescope().CreateCoordConverter().ConvertAltAzToRADec(new AltAzPosition(altitude, azimuth), DateTime.UtcNow);
@@ -52,7 +44,9 @@ public class TelescopeTests
     [Fact]
     public void ConnectingOpensTheHandsetAndDisconnectingClosesBoth()
     {
-        Telescope t = ConnectedTelescope();
+        Helpers.ResetSettings();
+        Telescope t = new Telescope();
+        t.Connected = true;
         Assert.True(t.Connected);
         Assert.True(Application.OpenForms.OfType<VirtualHandset>().Single().Visible);
 
@@ -73,8 +67,7 @@ public class TelescopeTests
     [Fact]
     public void PositionInAltAzRADecAndSiderealTime()
     {
-        Telescope t = ConnectedTelescope();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             t.SyncToAltAz(270, 30);
             Assert.Equal(30, t.Altitude, 1e-3);
@@ -83,18 +76,13 @@ public class TelescopeTests
 
             double lst = TimeUtils.CalculateSiderealTime(DateTime.UtcNow) - 1 / 15.0;
             Assert.Equal(lst < 0 ? lst + 24 : lst, t.SiderealTime, 1e-4);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void SlewsByAltAzAndByRADec()
     {
-        Telescope t = ConnectedTelescope();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             t.SyncToAltAz(100, 30);
             t.SlewSettleTime = 1;
@@ -119,18 +107,13 @@ public class TelescopeTests
             t.TargetDeclination = target.Declination;
             t.SlewToTarget();
             AssertAtRADec(target, t);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void TargetsMustBeSetAndInRange()
     {
-        Telescope t = ConnectedTelescope();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             Exception e = Assert.ThrowsAny<Exception>(() => t.SlewToTarget());
             Assert.Equal(ASCOM.ErrorCodes.DriverBase + (int)MountErrorCodes.ValueNotSet, ErrorCode(e));
@@ -141,18 +124,13 @@ public class TelescopeTests
             Assert.ThrowsAny<COMException>(() => t.TargetRightAscension = 24.5);
             Assert.ThrowsAny<COMException>(() => t.TargetDeclination = -91);
             Assert.False(t.Slewing);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void SyncsByRADecAndToTheTarget()
     {
-        Telescope t = ConnectedTelescope();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             RADecPosition star = SkyAt(50, 80);
             t.SyncToCoordinates(star.RightAscension, star.Declination);
@@ -164,18 +142,13 @@ public class TelescopeTests
             t.TargetDeclination = star.Declination;
             t.SyncToTarget();
             AssertAtRADec(star, t);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void MoveAxisWithinTheAxisRates()
     {
-        Telescope t = ConnectedTelescope();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             IAxisRates rates = t.AxisRates(TelescopeAxes.axisPrimary);
             Assert.Equal(2, rates.Count);
@@ -195,18 +168,13 @@ public class TelescopeTests
             Assert.ThrowsAny<COMException>(() => t.MoveAxis(TelescopeAxes.axisSecondary, 4));
             Assert.ThrowsAny<COMException>(() => t.MoveAxis(TelescopeAxes.axisTertiary, 0.01));
             Assert.False(t.Slewing);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void TracksAtTheSiderealRateOnly()
     {
-        Telescope t = ConnectedTelescope();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             t.SyncToAltAz(120, 45);
             t.Tracking = true;
@@ -219,11 +187,7 @@ public class TelescopeTests
             t.TrackingRate = DriveRates.driveSidereal;
             Exception e = Assert.ThrowsAny<Exception>(() => t.TrackingRate = (DriveRates)1);
             Assert.Equal(ASCOM.ErrorCodes.DriverBase + (int)MountErrorCodes.ValueOutsideBounds, ErrorCode(e));
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]

@@ -9,27 +9,16 @@ using Xunit;
 
 public class VirtualHandsetTests
 {
-    private static Telescope ConnectedTelescope(out VirtualHandset handset)
+    private static void Mouse(XYSlider slider, string handler, double x, double y)
     {
-        Helpers.ResetSettings();
-        Telescope t = new Telescope();
-        t.Connected = true;
-        handset = Application.OpenForms.OfType<VirtualHandset>().Single();
-        return t;
-    }
-
-    private static void Mouse(XYSlider slider, string handler, MouseButtons button, double x, double y)
-    {
-        MouseEventArgs e = new MouseEventArgs(button, 1, (int)(slider.Width * x), (int)(slider.Height * y), 0);
+        MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, (int)(slider.Width * x), (int)(slider.Height * y), 0);
         typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(slider, new object[] { e });
     }
 
     [Fact]
     public void TrackingBoxStartsAndStopsTrackingAndLeavesTheMountStill()
     {
-        VirtualHandset h;
-        Telescope t = ConnectedTelescope(out h);
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             t.SyncToAltAz(120, 45);
             CheckBox box = Helpers.Find<CheckBox>(h, "checkBoxTracking");
@@ -48,69 +37,52 @@ public class VirtualHandsetTests
             Helpers.Pause(7);
             Assert.Equal(altitude, t.Altitude, 1e-6);
             Assert.Equal(azimuth, t.Azimuth, 1e-6);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void DraggingTheSliderMovesTheMatchingAxisAndReleaseStops()
     {
-        VirtualHandset h;
-        Telescope t = ConnectedTelescope(out h);
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             t.SyncToAltAz(100, 30);
             XYSlider slider = Helpers.Find<XYSlider>(h, "xySlider1");
 
-            Mouse(slider, "OnMouseDown", MouseButtons.Left, 0.5, 0.5);
-            Mouse(slider, "OnMouseMove", MouseButtons.Left, 0.6, 0.5);
+            Mouse(slider, "OnMouseDown", 0.5, 0.5);
+            Mouse(slider, "OnMouseMove", 0.6, 0.5);
             Assert.True(t.Slewing);
             Helpers.Pause(1);
-            Mouse(slider, "OnMouseUp", MouseButtons.Left, 0.6, 0.5);
+            Mouse(slider, "OnMouseUp", 0.6, 0.5);
             Assert.False(t.Slewing);
             Assert.True(t.Azimuth > 100.01);
             Assert.Equal(30, t.Altitude, 1e-3);
 
             double azimuth = t.Azimuth;
-            Mouse(slider, "OnMouseDown", MouseButtons.Left, 0.5, 0.5);
-            Mouse(slider, "OnMouseMove", MouseButtons.Left, 0.5, 0.4);
+            Mouse(slider, "OnMouseDown", 0.5, 0.5);
+            Mouse(slider, "OnMouseMove", 0.5, 0.4);
             Helpers.Pause(1);
-            Mouse(slider, "OnMouseUp", MouseButtons.Left, 0.5, 0.4);
+            Mouse(slider, "OnMouseUp", 0.5, 0.4);
             Assert.False(t.Slewing);
             Assert.True(t.Altitude > 30.01);
             Assert.Equal(azimuth, t.Azimuth, 1e-3);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 
     [Fact]
     public void PositionTransparencyAndTopMostComeBack()
     {
-        VirtualHandset h;
-        Telescope t = ConnectedTelescope(out h);
-        h.Location = new Point(150, 120);
-        Helpers.Find<TrackBar>(h, "trackBarTransparency").Value = 30;
-        Helpers.Find<CheckBox>(h, "checkBoxTopMost").Checked = true;
-        t.Connected = false;
-
-        t.Connected = true;
-        h = Application.OpenForms.OfType<VirtualHandset>().Single();
-        try
+        Helpers.WithConnectedTelescope((t, h) =>
+        {
+            h.Location = new Point(150, 120);
+            Helpers.Find<TrackBar>(h, "trackBarTransparency").Value = 30;
+            Helpers.Find<CheckBox>(h, "checkBoxTopMost").Checked = true;
+        });
+        Helpers.WithConnectedTelescope((t, h) =>
         {
             Assert.Equal(new Point(150, 120), h.Location);
             Assert.Equal(30, Helpers.Find<TrackBar>(h, "trackBarTransparency").Value);
             Assert.Equal(0.7, h.Opacity, 1e-2);
             Assert.True(h.TopMost);
-        }
-        finally
-        {
-            t.Connected = false;
-        }
+        });
     }
 }
