@@ -161,6 +161,22 @@ public class MountControllerTests
     }
 
     [Fact]
+    public void TheMockMountKeepsItsPlaceWhenTheSpeedChanges()
+    {
+        using (MountController mc = Connect(Helpers.ResetSettings()))
+        {
+            AxisDriver azimuth = new AxisDriver(CommsLayer.OpenPort("MOCK"), Axis.Azimuth);
+            azimuth.SetMotorDirection((int)Direction.Positive, (int)MotorRate.Normal);
+            azimuth.SetMotorSpeedValue(795);
+            azimuth.RunMotor();
+            Helpers.Pause(1);
+            int before = azimuth.GetAxisPosition();
+            azimuth.SetMotorSpeedValue(50);
+            Assert.InRange(azimuth.GetAxisPosition() - before, 0, 100);
+        }
+    }
+
+    [Fact]
     public void SettingsAndTheLastPositionAreKeptInTheRegistry()
     {
         ConfigParams p = Helpers.ResetSettings();
