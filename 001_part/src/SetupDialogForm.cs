@@ -38,8 +38,8 @@ namespace ASCOM.ElbeRa_DalteMex
             }
             if (alignment != null)
             {
-                AddSetting(alignment, typeof(MountAlignment).GetField("AltitudeBacklash"));
-                AddSetting(alignment, typeof(MountAlignment).GetField("AzimuthBacklash"));
+                AddSetting(alignment, typeof(MountAlignment).GetField(nameof(MountAlignment.AltitudeBacklash)));
+                AddSetting(alignment, typeof(MountAlignment).GetField(nameof(MountAlignment.AzimuthBacklash)));
             }
 
             InitializeComponent();
