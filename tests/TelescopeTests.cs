@@ -240,7 +240,16 @@ public class TelescopeTests
         Assert.Equal(48.5, p.Latitude);
         t.Connected = true;
         Assert.True(t.Connected);
+
+        // connected, it shows the mount's backlash too, which is saved on disconnect
+        Helpers.WhenOpen("SetupDialogForm", dlg =>
+        {
+            Helpers.Find<TextBox>(dlg, "AzimuthBacklash").Text = "0.3";
+            Helpers.Find<Button>(dlg, "buttonOK").PerformClick();
+        });
+        t.SetupDialog();
         t.Connected = false;
+        Assert.Equal(0.3, new MountAlignment().AzimuthBacklash);
     }
 
     [Fact]
