@@ -6,12 +6,14 @@ namespace AstroUtils
     {
         public static double DateTimeToJulianDay(DateTime dt)
         {
-            double a = Math.Floor((double)dt.Year / 100.0);
+            int year = dt.Month > 2 ? dt.Year : dt.Year - 1;
+            int month = dt.Month > 2 ? dt.Month : dt.Month + 12;
+            double a = Math.Floor((double)year / 100.0);
             double b = Math.Floor(a / 4.0);
             double c = 2 - a + b;
             double e = (double)dt.Day;
-            double f = Math.Floor(365.25 * (double)(dt.Year + 4716));
-            double g = Math.Floor(30.6001 * (double)(dt.Month + 1));
+            double f = Math.Floor(365.25 * (double)(year + 4716));
+            double g = Math.Floor(30.6001 * (double)(month + 1));
 
             double jd = c + e + f + g - 1524.5;
 
