@@ -146,6 +146,22 @@ public class TelescopeTests
     }
 
     [Fact]
+    public void TrackingGoesOnFromASync()
+    {
+        Helpers.WithConnectedTelescope((t, h) =>
+        {
+            t.SyncToAltAz(120, 40);
+            t.Tracking = true;
+            RADecPosition star = new RADecPosition(t.RightAscension + 0.05, t.Declination - 0.7);
+            t.SyncToCoordinates(star.RightAscension, star.Declination);
+            Helpers.Pause(7); // the tracker's first update comes after 5 s
+            Assert.Equal(star.RightAscension, t.RightAscension, 1e-3);
+            Assert.Equal(star.Declination, t.Declination, 1e-3);
+            t.Tracking = false;
+        });
+    }
+
+    [Fact]
     public void MoveAxisWithinTheAxisRates()
     {
         Helpers.WithConnectedTelescope((t, h) =>

@@ -155,6 +155,8 @@ namespace MountDriver
 					m_align.UpdateSyncPoints(resultingAltitude, resultingAzimuth);
 
 				GetPosition();
+				if (IsCurrentlyTracking())
+					StartTracking();
 			}
 		}
 
