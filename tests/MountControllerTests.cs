@@ -161,6 +161,25 @@ public class MountControllerTests
     }
 
     [Fact]
+    public void TrackingStopsTheMountWhenItGivesUpAtTheAltitudeLimit()
+    {
+        ConfigParams p = Helpers.ResetSettings();
+        p.AltitudeLimit = 45;
+        using (MountController mc = Connect(p))
+        {
+            // rising in the east at about 0.013 degrees in 5 s: the tracker's second step would pass the limit
+            mc.CalibrateZeroPoint(new AltAzPosition(44.98, 90));
+            mc.StartTracking();
+            Helpers.Pause(7);
+            AltAzPosition gaveUp = mc.GetPosition();
+            Helpers.Pause(2);
+            AssertAt(gaveUp.Altitude, gaveUp.Azimuth, mc.GetPosition(), 1e-3);
+            Assert.False(mc.IsMoving);
+            mc.StopTracking();
+        }
+    }
+
+    [Fact]
     public void TheMockMountKeepsItsPlaceWhenTheSpeedChanges()
     {
         using (MountController mc = Connect(Helpers.ResetSettings()))

@@ -208,6 +208,7 @@ namespace MountDriver
             m_bActuallyTracking = false;
             m_bShouldBeTracking = false;
             DisposeOfTimer();
+            m_parent.Stop();
         }
 
         private SkyCoordConverter CreateCoordConverter()
