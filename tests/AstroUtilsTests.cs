@@ -30,6 +30,10 @@ public class AstroUtilsTests
             Assert.Equal(start.Altitude, back.Altitude, 1e-6);
             Assert.Equal(start.Azimuth, back.Azimuth, 1e-6);
         }
+
+        // far west at an early sidereal time, near the meridian in the east: still within 0..24 hours
+        RADecPosition west = new SkyCoordConverter(51, -170).ConvertAltAzToRADec(new AltAzPosition(60, 160), MeeusTime);
+        Assert.InRange(west.RightAscension, 0, 24);
     }
 
     [Fact]

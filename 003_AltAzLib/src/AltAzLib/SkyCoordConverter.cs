@@ -77,7 +77,7 @@ namespace AstroUtils
         private double FixRA(double p)
         {
             if (p < 0)
-                return p + 24;
+                return FixRA(p + 24);
             if (p > 24)
                 return p - 24;
             return p;
