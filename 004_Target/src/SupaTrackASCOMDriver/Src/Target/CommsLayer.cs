@@ -144,7 +144,7 @@ namespace MountDriver
             {
                 m_port.ReadLine();  // discard echo'd input
 
-                return m_port.ReadLine();
+                return m_port.ReadLine() + m_port.NewLine;  // ReadLine drops the terminator that the answer is checked for
             }
             catch (TimeoutException)
             {
