@@ -179,6 +179,30 @@ public class MountControllerTests
         }
     }
 
+    // An axis of the MOCK mount, with no goto of its own.
+    private class AxisWithoutGoto : AxisController
+    {
+        public AxisWithoutGoto() : base(CommsLayer.OpenPort("MOCK"), Axis.Azimuth) { }
+        public override void MoveToAsync(double p) { }
+        protected override bool IsGotoInProgress() { return false; }
+        protected override void CancelAsyncGoto() { }
+    }
+
+    [Fact]
+    public void ARateOfZeroWhileTrackingStopsTheAxisWhicheverWayItRan()
+    {
+        using (Connect(Helpers.ResetSettings()))
+        {
+            AxisWithoutGoto axis = new AxisWithoutGoto();
+            foreach (double rate in new[] { -1.0, 1.0 })
+            {
+                axis.StartMoving(rate, true, false);
+                axis.UpdateMovementRate(0);
+                Assert.False(axis.IsMoving);
+            }
+        }
+    }
+
     [Fact]
     public void TheMockMountKeepsItsPlaceWhenTheSpeedChanges()
     {

@@ -84,6 +84,12 @@ namespace MountDriver
         {
             lock (m_lock)
             {
+                if (rate == 0)
+                {
+                    Stop();
+                    return;
+                }
+
                 Direction desiredDirection = rate > 0 ? Direction.Positive : Direction.Negative;
 
                 Status currentStatus = m_driver.GetStatus();
