@@ -176,10 +176,14 @@ public class TelescopeTests
             t.MoveAxis(TelescopeAxes.axisPrimary, rates[1].Maximum);
             Assert.True(t.Slewing);
             Helpers.Pause(1);
+            Assert.InRange(t.Azimuth, 100.1, 100.2); // 32 x sidereal, not the next faster rate
             t.MoveAxis(TelescopeAxes.axisPrimary, 0);
             Assert.False(t.Slewing);
             Assert.InRange(t.Azimuth, 100.1, 100.2);
             Assert.Equal(30, t.Altitude, 1e-3);
+            t.MoveAxis(TelescopeAxes.axisPrimary, rates[2].Maximum);
+            Assert.True(t.Slewing);
+            t.MoveAxis(TelescopeAxes.axisPrimary, 0);
 
             Assert.ThrowsAny<COMException>(() => t.MoveAxis(TelescopeAxes.axisSecondary, 4));
             Assert.ThrowsAny<COMException>(() => t.MoveAxis(TelescopeAxes.axisTertiary, 0.01));

@@ -6,16 +6,17 @@ namespace ASCOM.ElbeRa_DalteMex
     // of the sidereal rate; Minimum and Maximum are always in degrees per second, as ASCOM wants.
     public class Rate : IRate
     {
-        private const double SiderealDegreesPerSecond = 360.0 / 86164.1;
+        private const double SiderealDaySeconds = 86164.1;
 
         private double m_minimum;
         private double m_maximum;
 
         public Rate(double minimum, double maximum, bool bSiderealMultiples)
         {
-            double scale = bSiderealMultiples ? SiderealDegreesPerSecond : 1.0;
-            m_minimum = minimum * scale;
-            m_maximum = maximum * scale;
+            // worked the other way round from Telescope.MoveAxis (p / 360 * 86164.1), so that a limit
+            // does not come back above itself: 32 stays a slow rate and 800 is not refused
+            m_minimum = bSiderealMultiples ? minimum / SiderealDaySeconds * 360.0 : minimum;
+            m_maximum = bSiderealMultiples ? maximum / SiderealDaySeconds * 360.0 : maximum;
         }
 
         public double Minimum
