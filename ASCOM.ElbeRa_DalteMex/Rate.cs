@@ -1,4 +1,5 @@
 using ASCOM.Interface;
+using AstroUtils;
 
 namespace ASCOM.ElbeRa_DalteMex
 {
@@ -6,17 +7,15 @@ namespace ASCOM.ElbeRa_DalteMex
     // of the sidereal rate; Minimum and Maximum are always in degrees per second, as ASCOM wants.
     public class Rate : IRate
     {
-        private const double SiderealDaySeconds = 86164.1;
-
         private double m_minimum;
         private double m_maximum;
 
         public Rate(double minimum, double maximum, bool bSiderealMultiples)
         {
-            // worked the other way round from Telescope.MoveAxis (p / 360 * 86164.1), so that a limit
+            // worked the other way round from Telescope.MoveAxis (p / 360 * SecondsInSiderealDay), so that a limit
             // does not come back above itself: 32 stays a slow rate and 800 is not refused
-            m_minimum = bSiderealMultiples ? minimum / SiderealDaySeconds * 360.0 : minimum;
-            m_maximum = bSiderealMultiples ? maximum / SiderealDaySeconds * 360.0 : maximum;
+            m_minimum = bSiderealMultiples ? minimum / AstroConstants.SecondsInSiderealDay * 360.0 : minimum;
+            m_maximum = bSiderealMultiples ? maximum / AstroConstants.SecondsInSiderealDay * 360.0 : maximum;
         }
 
         public double Minimum

@@ -430,8 +430,7 @@ namespace ASCOM.ElbeRa_DalteMex
 
         private double DegreesPerSecToSidereal(double p)
         {
-            const double secPerDay = 86164.1;
-            double rate = p / 360.0 * secPerDay;
+            double rate = p / 360.0 * AstroConstants.SecondsInSiderealDay;
             if (Math.Abs(rate) > 800)
             {
                 throw new COMException("Invalid Rate Specified", E_INVALID_ARG);

@@ -8,8 +8,6 @@ namespace MountDriver
 {
 	internal class AxisControllerWithAccurateGoto : AxisController
 	{
-		private const double SiderealDaySeconds = 86164.1;
-
 		private int m_targetPos;
 		private bool m_bGotoInProgress;
 		private System.Threading.Timer m_timer;
@@ -102,7 +100,7 @@ namespace MountDriver
 			double degreesToMove = iOffset * 360.0 / FullRotationCount;
 			double targetSiderealMultiple = CalculateRequiredSpeed(degreesToMove);
 
-			double expectedTime = Math.Abs(degreesToMove) / (targetSiderealMultiple * 360.0 / SiderealDaySeconds);
+			double expectedTime = Math.Abs(degreesToMove) / (targetSiderealMultiple * 360.0 / AstroConstants.SecondsInSiderealDay);
 			AdjustTimeAndSpeed(ref targetSiderealMultiple, ref expectedTime);
 
 			LogStepInfo(iCurrentPos, degreesToMove, targetSiderealMultiple, expectedTime);
@@ -160,7 +158,7 @@ namespace MountDriver
 
 		private double CalculateRequiredSpeed(double dDegreesToMove)
 		{
-			double dTargetSiderealMultiple = Math.Abs(dDegreesToMove / 360 * SiderealDaySeconds);
+			double dTargetSiderealMultiple = Math.Abs(dDegreesToMove / 360 * AstroConstants.SecondsInSiderealDay);
 			if (dTargetSiderealMultiple > m_iMaxRate)
 				dTargetSiderealMultiple = m_iMaxRate;
 

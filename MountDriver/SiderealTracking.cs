@@ -184,8 +184,8 @@ namespace MountDriver
 
             // Convert from degrees per second to multiples of the sidereal rate
 
-            altRate *= 86164.1d / 360.0d;
-            azRate *= 86164.1d / 360.0d;
+            altRate *= AstroConstants.SecondsInSiderealDay / 360.0d;
+            azRate *= AstroConstants.SecondsInSiderealDay / 360.0d;
 
             if (bInitial)
             {
