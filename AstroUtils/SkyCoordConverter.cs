@@ -70,8 +70,8 @@ namespace AstroUtils
 
             double sdTime = TimeUtils.CalculateSiderealTime(when);
             double lst = (sdTime + (Longitude / 15)) * 15;
-            double rightAcension = FixRA((lst - hourAngle) / 15);
-            return new RADecPosition(rightAcension, declination);
+            double rightAscension = FixRA((lst - hourAngle) / 15);
+            return new RADecPosition(rightAscension, declination);
         }
 
         private double FixRA(double p)

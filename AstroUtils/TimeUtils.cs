@@ -20,7 +20,7 @@ namespace AstroUtils
             return jd;
         }
 
-        public static DateTime JulianDayToDateDime(double JD)
+        public static DateTime JulianDayToDateTime(double JD)
         {
             double aa = Math.Floor(JD + 0.5);
             double bb = Math.Floor((aa - 1867216.25) / 36524.25);
@@ -71,8 +71,8 @@ namespace AstroUtils
             // Example 11.a, p. 84
 
             double jd = DateTimeToJulianDay(dt_utc);
-            DateTime everNow = new DateTime(dt_utc.Year,dt_utc.Month,dt_utc.Day);
-            TimeSpan timeSinceMidnight = dt_utc - everNow;
+            DateTime midnight = new DateTime(dt_utc.Year,dt_utc.Month,dt_utc.Day);
+            TimeSpan timeSinceMidnight = dt_utc - midnight;
             double utHours = timeSinceMidnight.TotalHours;
 
             double jd0 = jd + utHours / 24.0;

@@ -308,12 +308,12 @@ namespace MountDriver
             // when moving to a point, we should never have to go the long way
             // round - use backlash correction again.
 
-            position = MinizeMovement(position);
+            position = MinimizeMovement(position);
 
             return (int)((position * FullRotationCount) / 360.0d) + ZeroCount;
         }
 
-        private double MinizeMovement(double position)
+        private double MinimizeMovement(double position)
         {
             if (m_axis == Axis.Altitude)
             {

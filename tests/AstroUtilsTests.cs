@@ -43,12 +43,12 @@ public class AstroUtilsTests
         Assert.Equal(2446895.5, TimeUtils.DateTimeToJulianDay(MeeusTime));
         Assert.Equal(8 + 34 / 60.0 + 57.0896 / 3600, TimeUtils.CalculateSiderealTime(MeeusTime), 1e-4);
         // to the second, give or take the rounding of the day's fraction
-        Assert.InRange(TimeUtils.JulianDayToDateDime(2436116.31), new DateTime(1957, 10, 4, 19, 26, 23), new DateTime(1957, 10, 4, 19, 26, 24));
+        Assert.InRange(TimeUtils.JulianDayToDateTime(2436116.31), new DateTime(1957, 10, 4, 19, 26, 23), new DateTime(1957, 10, 4, 19, 26, 24));
         // January and February count as months 13 and 14 of the year before: J2000.0 is 2000 January 1, 12h
         DateTime j2000 = new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc);
         Assert.Equal(2451544.5, TimeUtils.DateTimeToJulianDay(j2000));
         Assert.Equal(18.697374558, TimeUtils.CalculateSiderealTime(j2000), 1e-4);
-        Assert.InRange(TimeUtils.JulianDayToDateDime(2451545.0), j2000.AddSeconds(-1), j2000);
+        Assert.InRange(TimeUtils.JulianDayToDateTime(2451545.0), j2000.AddSeconds(-1), j2000);
     }
 
     [Fact]
