@@ -15,14 +15,14 @@ namespace AstroUtils
             {
                 angle -= 360;
             }
-            int hours = (int)Math.Truncate(angle);
+            int degrees = (int)Math.Truncate(angle);
 
-            double mins = Math.Abs(angle - hours);
-            int seconds = (int)Math.Truncate(mins * 60);
-            double dfrac = (mins * 60 - seconds) * 60;
+            double fraction = Math.Abs(angle - degrees);
+            int minutes = (int)Math.Truncate(fraction * 60);
+            double seconds = (fraction * 60 - minutes) * 60;
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("{0}{1}°{2:00}'{3:00.00}\"", (angle < 0 && hours == 0) ? "-" : "", hours, seconds, dfrac);
+            sb.AppendFormat("{0}{1}°{2:00}'{3:00.00}\"", (angle < 0 && degrees == 0) ? "-" : "", degrees, minutes, seconds);
 
             return sb.ToString();
         }

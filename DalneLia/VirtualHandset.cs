@@ -62,7 +62,7 @@ namespace DalneLia
             this.trackBarTransparency.SmallChange = 5;
             this.trackBarTransparency.TabIndex = 1;
             this.trackBarTransparency.TickFrequency = 5;
-            this.trackBarTransparency.Scroll += new EventHandler(this.trackBar1_Scroll);
+            this.trackBarTransparency.Scroll += new EventHandler(this.trackBarTransparency_Scroll);
             // 
             // label1
             // 
@@ -82,7 +82,7 @@ namespace DalneLia
             this.checkBoxTopMost.TabIndex = 3;
             this.checkBoxTopMost.Text = "Always on Top";
             this.checkBoxTopMost.UseVisualStyleBackColor = true;
-            this.checkBoxTopMost.CheckedChanged += new EventHandler(this.checkBox2_CheckedChanged);
+            this.checkBoxTopMost.CheckedChanged += new EventHandler(this.checkBoxTopMost_CheckedChanged);
             // 
             // groupBox1
             // 
@@ -160,12 +160,12 @@ namespace DalneLia
             }
         }
 
-        private void checkBox2_CheckedChanged(object sender, EventArgs e)
+        private void checkBoxTopMost_CheckedChanged(object sender, EventArgs e)
         {
             TopMost = checkBoxTopMost.Checked;
         }
 
-        private void trackBar1_Scroll(object sender, EventArgs e)
+        private void trackBarTransparency_Scroll(object sender, EventArgs e)
         {
             SetTransparency();
         }

@@ -6,19 +6,19 @@ namespace MountDriver
     {
         public Status(string statusCode)
         {
-            int iResult1 = int.Parse(statusCode.Substring(0, 1));
-            int iResult2 = int.Parse(statusCode.Substring(1, 1));
+            int iModeFlags = int.Parse(statusCode.Substring(0, 1));
+            int iRunningFlag = int.Parse(statusCode.Substring(1, 1));
 
-            Running = (iResult2 != 0);
+            Running = (iRunningFlag != 0);
 
-            LastDirection = ((iResult1 & 2) == 0) ? Direction.Positive : Direction.Negative;
+            LastDirection = ((iModeFlags & 2) == 0) ? Direction.Positive : Direction.Negative;
 
-            if ((iResult1 & 1) == 0)
+            if ((iModeFlags & 1) == 0)
             {
                 LastMoveRate = MotorRate.Goto;
                 return;
             }
-            LastMoveRate = (((iResult1 & 4) == 0) ? MotorRate.Normal : MotorRate.Fast);
+            LastMoveRate = (((iModeFlags & 4) == 0) ? MotorRate.Normal : MotorRate.Fast);
         }
 
         public Boolean Running;

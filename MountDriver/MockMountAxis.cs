@@ -141,9 +141,9 @@ namespace MountDriver
 
 		private string PerformSetDirectionCommand(string p)
 		{
-			int inCoarse = int.Parse(p.Substring(1, 1));
+			int direction = int.Parse(p.Substring(1, 1));
 			int speed = int.Parse(p.Substring(0, 1));
-			Direction = (inCoarse == (int)MountDriver.Direction.Positive);
+			Direction = (direction == (int)MountDriver.Direction.Positive);
 			HighSpeed = (speed == (int)MotorRate.Fast);
 			return "=\r";
 		}

@@ -144,11 +144,11 @@ namespace MountDriver
 					m_align.SyncTo(targetPosition, GetMountPosition());
 
 				// If we're using it, apply it immediately so that we can use the uniformity of the coordinates
-				var mount_targetPosition = SkyCoordsToMountCoords(targetPosition);
+				var mountTargetPosition = SkyCoordsToMountCoords(targetPosition);
 
 				// Sync the mount
-				double resultingAltitude = m_altitude.CalibrateZeroPoint(mount_targetPosition.Altitude);
-				double resultingAzimuth = m_azimuth.CalibrateZeroPoint(mount_targetPosition.Azimuth);
+				double resultingAltitude = m_altitude.CalibrateZeroPoint(mountTargetPosition.Altitude);
+				double resultingAzimuth = m_azimuth.CalibrateZeroPoint(mountTargetPosition.Azimuth);
 
 				// Sync the model
 				if (m_params.UseNStarAlignment)
@@ -318,12 +318,12 @@ namespace MountDriver
 			m_tracker = null;
 		}
 
-		private AxisController BuildAxis(Axis axisDirection)
+		private AxisController BuildAxis(Axis axis)
 		{
 			if (m_params.UseAccurateSlewing)
-				return new AxisControllerWithAccurateGoto(m_comms, axisDirection, m_params.AccurateSlewingMaxRate);
+				return new AxisControllerWithAccurateGoto(m_comms, axis, m_params.AccurateSlewingMaxRate);
 
-			return new AxisControllerWithBasicGoto(m_comms, axisDirection);
+			return new AxisControllerWithBasicGoto(m_comms, axis);
 		}
 
 		internal bool IsAxisMoving(Axis axis)

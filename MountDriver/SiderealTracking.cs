@@ -129,11 +129,11 @@ namespace MountDriver
         private void UpdateTrackingRates(bool bInitial)
         {
             AltAzPosition currentPos = m_parent.GetPosition();
-            DateTime Now = DateTime.UtcNow;
+            DateTime now = DateTime.UtcNow;
 
             if (!bInitial)
             {
-                DumpTrackingAccuracy(currentPos, Now);
+                DumpTrackingAccuracy(currentPos, now);
             }
 
             if (m_trackingNextStepTarget != null)
@@ -145,9 +145,9 @@ namespace MountDriver
                 }
             }
 
-            m_lastTrackingTime = Now;
+            m_lastTrackingTime = now;
 
-            DateTime futureTime = Now + new TimeSpan(0, 0, 5);
+            DateTime futureTime = now + new TimeSpan(0, 0, 5);
             AltAzPosition target = CreateCoordConverter().ConvertRADecToAltAz(m_trackingTarget, futureTime);
 
             // n.b. sanity check - don't let it fail silently
