@@ -324,8 +324,7 @@ namespace ASCOM.ElbeRa_DalteMex
 
         public SkyCoordConverter CreateCoordConverter()
         {
-            SkyCoordConverter c = new SkyCoordConverter(this.m_params.Latitude, this.m_params.Longitude);
-            return c;
+            return new SkyCoordConverter(this.m_params.Latitude, this.m_params.Longitude);
         }
 
         public double DeclinationRate
@@ -801,7 +800,7 @@ namespace ASCOM.ElbeRa_DalteMex
 
         public IRate this[int Index]
         {
-            get { return (IRate)m_Rates[Index - 1]; } // 1-based
+            get { return m_Rates[Index - 1]; } // 1-based
         }
 
         #endregion

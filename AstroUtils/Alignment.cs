@@ -206,7 +206,7 @@ namespace AstroUtils
 
         private double CalculateDeviation(AltAzPosition calculatedMountPos, AltAzPosition measuredPos)
         {
-            double deltaAlt = calculatedMountPos.Altitude - measuredPos.Altitude; ;
+            double deltaAlt = calculatedMountPos.Altitude - measuredPos.Altitude;
             double deltaAz = EnsureSensibleAzimuthRange(calculatedMountPos.Azimuth - measuredPos.Azimuth);
 
             return Math.Sqrt(deltaAlt * deltaAlt + deltaAz * deltaAz);

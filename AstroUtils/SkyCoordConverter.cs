@@ -26,8 +26,7 @@ namespace AstroUtils
             double lst = (sdTime + (Longitude / 15)) * 15;
             double hourAngle = lst - position.RightAscension * 15;
 
-            AltAzPosition altaz = DoCoordTransform(90 - Latitude, position.Declination, hourAngle + 180);
-            return altaz;
+            return DoCoordTransform(90 - Latitude, position.Declination, hourAngle + 180);
         }
 
         public static AltAzPosition DoCoordTransform(double coordinateAxisRotation, double theta, double phi)

@@ -8,16 +8,14 @@ namespace AstroUtils
         {
             int year = dt.Month > 2 ? dt.Year : dt.Year - 1;
             int month = dt.Month > 2 ? dt.Month : dt.Month + 12;
-            double a = Math.Floor((double)year / 100.0);
+            double a = Math.Floor(year / 100.0);
             double b = Math.Floor(a / 4.0);
             double c = 2 - a + b;
-            double e = (double)dt.Day;
-            double f = Math.Floor(365.25 * (double)(year + 4716));
-            double g = Math.Floor(30.6001 * (double)(month + 1));
+            double e = dt.Day;
+            double f = Math.Floor(365.25 * (year + 4716));
+            double g = Math.Floor(30.6001 * (month + 1));
 
-            double jd = c + e + f + g - 1524.5;
-
-            return jd;
+            return c + e + f + g - 1524.5;
         }
 
         public static DateTime JulianDayToDateTime(double JD)
@@ -60,8 +58,7 @@ namespace AstroUtils
             timePart = timePart - (mins / 24 / 60);
             double secs = Math.Floor((timePart * 24 * 60 * 60));
 
-            DateTime dt = new DateTime((int)yy, (int)mm, (int)jj, (int)hour, (int)mins, (int)secs);
-            return dt;
+            return new DateTime((int)yy, (int)mm, (int)jj, (int)hour, (int)mins, (int)secs);
         }
 
         public static double CalculateSiderealTime(DateTime dt_utc)

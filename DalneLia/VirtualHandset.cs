@@ -173,7 +173,7 @@ namespace DalneLia
         private void SetTransparency()
         {
             // 100% - spec as it is more inuitive is at odds with Opacity value
-            Opacity = 1.0 - (double)trackBarTransparency.Value / 100.0;
+            Opacity = 1.0 - trackBarTransparency.Value / 100.0;
         }
 
         private void checkBoxTracking_CheckedChanged(object sender, EventArgs e)

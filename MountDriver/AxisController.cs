@@ -241,11 +241,7 @@ namespace MountDriver
         {
             int axisPosition = m_driver.GetAxisPosition() - ZeroCount;
 
-            double result = axisPosition;
-
-            result = (result * 360.0d) / (double)FullRotationCount;
-
-            return result;
+            return (axisPosition * 360.0d) / FullRotationCount;
         }
 
         private bool CheckMotorSettings(MotorRate mr, int speedValue)
@@ -264,11 +260,11 @@ namespace MountDriver
         {
             if (rate <= 32)
             {
-                return (Int32)Math.Round((double)SiderealSpeedValue / rate);
+                return (Int32)Math.Round(SiderealSpeedValue / rate);
             }
             else
             {
-                return (Int32)Math.Round(SiderealSpeedValue * 34.13d / (double)rate);
+                return (Int32)Math.Round(SiderealSpeedValue * 34.13d / rate);
             }
         }
 
@@ -276,7 +272,7 @@ namespace MountDriver
         {
             get
             {
-                return (double)m_siderealSpeed;
+                return m_siderealSpeed;
             }
         }
 

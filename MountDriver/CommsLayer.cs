@@ -67,7 +67,6 @@ namespace MountDriver
                 commandTime = DateTime.Now;
 
                 int retryCount;
-                string result;
 
                 for (retryCount = 0; retryCount < 5; retryCount++)
                 {
@@ -78,9 +77,7 @@ namespace MountDriver
                     Thread.Sleep(50);
                 }
 
-                result = m_lastResult;
-
-                return result;
+                return m_lastResult;
             }
         }
         
@@ -130,7 +127,7 @@ namespace MountDriver
 
         private void ReadAllOutstanding()
         {
-            string s = m_port.ReadExisting();
+            m_port.ReadExisting();
         }
 
         private void SendCommand(string command)

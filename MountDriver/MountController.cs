@@ -101,9 +101,8 @@ namespace MountDriver
 			lock (m_lock)
 			{
 				var mountCoords = GetMountPosition();
-				var skyCoords = MountCoordsToSkyCoords(mountCoords);
 
-				return skyCoords;
+				return MountCoordsToSkyCoords(mountCoords);
 			}
 		}
 
